@@ -11,6 +11,17 @@ namespace HotelSources
     {
         public Result result { get; set; }
     }
+    /// <summary>
+    /// Search pages wrapped as {"HotelResults":[…]}, or the hotel/info reply's data.
+    /// </summary>
+    public class Root
+    {
+        public List<HotelResult> HotelResults { get; set; }
+        public Data data { get; set; }
+    }
+    public class Debug
+    {
+    }
     public class HotelResult
     {
         public Debug debug { get; set; }
@@ -85,6 +96,14 @@ namespace HotelSources
         public List<Policy> policies { get; set; }
     }
 
+    public class Tax
+    {
+        public string amount { get; set; }
+        public string currency_code { get; set; }
+        public string trans_key { get; set; }
+        public bool included_by_supplier { get; set; }
+    }
+
     public class TaxData
     {
         public List<Tax> taxes { get; set; }
@@ -95,6 +114,14 @@ namespace HotelSources
     /// With no members, Newtonsoft drops every field the reply puts in this object.
     /// </summary>
     public class Perks
+    {
+    }
+
+    public class Show
+    {
+    }
+
+    public class Charge
     {
     }
 
@@ -132,6 +159,11 @@ namespace HotelSources
         public string amount_charge { get; set; }
         public string amount_show { get; set; }
         public CommissionInfo2 commission_info { get; set; }
+    }
+
+    public class PaymentType
+    {
+        public TaxData tax_data { get; set; }
     }
 
     public class PaymentOptions

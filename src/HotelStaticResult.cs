@@ -8,6 +8,39 @@ namespace HotelSources
         public string group_name { get; set; }
     }
 
+    /// <summary>
+    /// The hotel/info reply's body; image URLs hold "{size}" in place of the picture size.
+    /// </summary>
+    public class Data
+    {
+        public List<string> images { get; set; }
+        public List<AmenityGroup> amenity_groups { get; set; }
+    }
+
+    public class ChildrenMeal
+    {
+    }
+
+    public class Deposit
+    {
+    }
+
+    public class ExtraBed
+    {
+    }
+
+    public class Meal
+    {
+    }
+
+    public class Parking
+    {
+    }
+
+    public class Pet
+    {
+    }
+
     public class DescriptionStruct
     {
         public List<string> paragraphs { get; set; }

@@ -22,7 +22,7 @@ namespace HotelSources
         private HotelSearchRQ _searchRequest;
         public static string _userName = string.Empty;
         public static string _password = string.Empty;
-        public static string HotelActionURL = "https://api.worldota.net/api/b2b/v2/";
+        public static string HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v2/";
         private string traceid = string.Empty;
         DataSet TempHotelList = new DataSet();
         #region IHotel implementation
@@ -32,7 +32,7 @@ namespace HotelSources
             {
                 if (getCredentials(pSearchRequest.AgentSupplierMapping))
                 {
-                    string SearchUrl = string.Empty, searchRS = string.Empty;
+                    string SearchUrl = string.Empty;
                     int SupplierCount = 0, ParseCount = 0;
                     _searchRequest = pSearchRequest;
                     traceid = _searchRequest.TraceId;
@@ -53,13 +53,14 @@ namespace HotelSources
                                     var hotellistRQ = GetHotelIdByDestCodeRQ(CityCode);
                                     Parallel.ForEach(hotellistRQ.Split('^'), HotelCode =>
                                     {
-                                        string searchRQ = GetSearchRQ(HotelCode, CityCode);
-                                        if (GetSupplierRS(searchRQ, HotelActionURL + "Search", ref searchRS))
-                                        {
-                                            ObjRequest.Append(searchRQ + ",");
-                                            ObjResponse.Append(searchRS + ",");
-                                            GetSearchRS(searchRS, ref response_multi, ref SupplierCount, ref ParseCount);
-                                        }
+                                        string searchRQ = GetSearchRQ(HotelCode, CityCode), searchRS = string.Empty;
+                                        if (GetSupplierRS(searchRQ, "hotel/rates?data=", ref searchRS))
+                                            lock (response_multi)
+                                            {
+                                                ObjRequest.Append(searchRQ + ",");
+                                                ObjResponse.Append(searchRS + ",");
+                                                GetSearchRS(searchRS, ref response_multi, ref SupplierCount, ref ParseCount);
+                                            }
                                         else
                                         {
                                             Audit.SaveXml("RateHawk/Search/RQ_" + HotelCode.Split(',')[0] + "_" + traceid, searchRQ, "json");
@@ -872,7 +873,7 @@ namespace HotelSources
                                         roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(_rate.meal.ToString()).ToUpper();
                                     roomtype.RoomType = HotelRoomsInfo.GetHotelRoomInfo(lstRoomRaw);
                                     roomtype.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(lstBoardTypes);
-                                    roomtype.NonRefundable = _rate.non_refundable != null && _rate.non_refundable.ToString() == "true" ? true : false;
+                                    roomtype.NonRefundable = _rate.non_refundable != null && _rate.non_refundable.ToString().ToLower() == "true" ? true : false;
                                     roomtype.TotalPrice = Math.Round(Convert.ToDecimal(_rate.rate_price), 2);
                                     roomtype.RoomAmenities = roomAmenities;
                                     roomtype.OtherFacilities = otherFacilities;
@@ -1297,9 +1298,9 @@ namespace HotelSources
             try
             {
                 if (method == "hotel/info/?data=")
-                    HotelActionURL = "https://api.worldota.net/api/b2b/v3/";
+                    HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v3/";
                 else
-                    HotelActionURL = "https://api.worldota.net/api/b2b/v2/";
+                    HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v2/";
                 HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(new Uri(method.Contains("hotelpage") ? HotelActionURL + method + pRequest : HotelActionURL + method));
                 objRequest.Headers.Add("Authorization", "Basic " + System.Convert.ToBase64String(System.Text.Encoding.Default.GetBytes((_userName + ":" + _password))));
                 objRequest.Headers.Add("Accept-Encoding", "gzip, deflate");
@@ -1379,9 +1380,9 @@ namespace HotelSources
             {
 
                 if (method == "hotel/info/?data=")
-                    HotelActionURL = "https://api.worldota.net/api/b2b/v3/";
+                    HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v3/";
                 else
-                    HotelActionURL = "https://api.worldota.net/api/b2b/v2/";
+                    HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v2/";
                 HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(new Uri(method.Contains("hotelpage") ? HotelActionURL + method + pRequest : HotelActionURL + method));
                 objRequest.Headers.Add("Authorization", "Basic " + System.Convert.ToBase64String(System.Text.Encoding.Default.GetBytes((_userName + ":" + _password))));
                 objRequest.Headers.Add("Accept-Encoding", "gzip, deflate");
