@@ -78,7 +78,8 @@ namespace Core
     public static class Audit
     {
         /// <summary>
-        /// Parallel searches save and log at once: one write at a time.
+        /// Parallel searches save and log at once, and a search saves its reply in the background: one
+        /// file operation at a time.
         /// </summary>
         private static readonly object logLock = new object();
 
@@ -104,12 +105,14 @@ namespace Core
 
         public static bool IsExist(string name, string ext)
         {
-            return File.Exists(FilePath(name, ext));
+            lock (logLock)
+                return File.Exists(FilePath(name, ext));
         }
 
         public static string FetchHotelXml(string name, string ext)
         {
-            return File.ReadAllText(FilePath(name, ext));
+            lock (logLock)
+                return File.ReadAllText(FilePath(name, ext));
         }
 
         public static void Add(string traceId, string eventType, string message, string detail, string supplier, bool success, string request, string response, int supplierCount = 0, int parseCount = 0)

@@ -55,7 +55,7 @@ namespace HotelSources
                                     {
                                         string searchRQ = GetSearchRQ(HotelCode, CityCode), searchRS = string.Empty;
                                         if (GetSupplierRS(searchRQ, "hotel/rates?data=", ref searchRS))
-                                            lock (response_multi)
+                                            lock (ObjResponse)
                                             {
                                                 ObjRequest.Append(searchRQ + ",");
                                                 ObjResponse.Append(searchRS + ",");
