@@ -1,0 +1,134 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Core;
+using HotelSources;
+using Xunit;
+
+namespace HotelBookingEngine.Tests
+{
+    /// <summary>
+    /// One test a job, through the adapter as the program joins it, against the API stand-in.
+    /// </summary>
+    [Collection("api")]
+    public class JobTests
+    {
+        private readonly IHotel hotel = new RateHawk();
+
+        private static string FreeUntil(int daysBeforeCheckin)
+        {
+            return "Free CXL until " + Requests.Checkin.AddDays(-daysBeforeCheckin).ToString("dd/MM/yyyy");
+        }
+
+        [Fact]
+        public void SearchOneRegionPricesTheCityHotelsOfTheStaticData()
+        {
+            HotelSearchRS response = Requests.EmptyReply();
+            hotel.Search(Requests.Search("REGION-1", "2734", 101), ref response);
+
+            HotelStay[] stays = response.HotelStays.OrderBy(s => s.BasicPropertyInfo.HotelCode).ToArray();
+            Assert.Equal(new[] { "5001|bcn_mar_blau", "5002|bcn_gothic_inn" }, stays.Select(s => s.BasicPropertyInfo.HotelCode));
+            Assert.Equal(new[] { "Hotel Mar Blau", "Gothic Inn" }, stays.Select(s => s.BasicPropertyInfo.HotelName));
+            // The cheapest room that holds two: 90.00 and 75.00 a night, three nights.
+            Assert.Equal(new[] { 270.00m, 225.00m }, stays.Select(s => s.TotalAmount));
+            // Free until 3 and 2 days before check-in, less the agent's day and one more.
+            Assert.Equal(new[] { FreeUntil(5), FreeUntil(4) }, stays.Select(s => s.BasicPropertyInfo.CnxPolicy));
+            Assert.Equal("RO,BB", response.Filter.Meals);
+        }
+
+        [Fact]
+        public void SearchSeveralRegionsGivesTheStaysOfEach()
+        {
+            HotelSearchRS response = Requests.EmptyReply();
+            hotel.Search(Requests.Search("REGIONS-1", "2734,2998", 0), ref response);
+
+            var stays = response.HotelStays.OrderBy(s => s.BasicPropertyInfo.HotelCode)
+                .Select(s => s.BasicPropertyInfo.HotelCode + " " + s.BasicPropertyInfo.HotelName + " " + s.TotalAmount);
+            Assert.Equal(new[]
+            {
+                "0|bcn_gothic_inn Gothic Inn Barcelona 225.00",
+                "0|bcn_mar_blau Mar Blau Barcelona 270.00",
+                "0|mad_hostal_retiro Hostal Retiro Madrid 144.00",
+                "0|mad_plaza_suites Plaza Suites Madrid 630.00"
+            }, stays);
+        }
+
+        [Fact]
+        public void MealTypeNarrowsTheEarlierSearch()
+        {
+            HotelSearchRS first = Requests.EmptyReply();
+            hotel.Search(Requests.Search("MEAL-1", "2734", 101), ref first);
+            Assert.Equal(2, first.HotelStays.Count);
+            for (int i = 0; i < 50 && !Audit.IsExist("RateHawk/Search/RS_MEAL-1", "json"); i++)
+                Thread.Sleep(100);
+
+            HotelSearchRQ narrowed = Requests.Search("MEAL-1", "2734", 101);
+            narrowed.Request.MealType = "BB";
+            HotelSearchRS response = Requests.EmptyReply();
+            hotel.Search(narrowed, ref response);
+
+            HotelStay stay = Assert.Single(response.HotelStays);
+            Assert.Equal("5002|bcn_gothic_inn", stay.BasicPropertyInfo.HotelCode);
+            Assert.Equal("BB", response.Filter.Meals);
+        }
+
+        [Fact]
+        public void PriceListsTheHotelRoomsWithTheirCancelPolicies()
+        {
+            HotelRoomRS rooms = Requests.Read<HotelRoomRS>(hotel.Price(Requests.Search("PRICE-1", "2734", 101, "5001|bcn_mar_blau", "PRICE"), "5001|bcn_mar_blau"));
+
+            Assert.Equal("Hotel Mar Blau", rooms.HotelName);
+            Assert.Equal("Barcelona", rooms.CityName);
+            Assert.Equal(new[] { "Standard Double 270.00 Room Only", "Superior Double 360.00 Bed & Breakfast", "Family Room 540.00 half-board" },
+                rooms.RoomTypes.Select(r => r.RoomType + " " + r.TotalPrice + " " + r.BoardBasis));
+            Assert.StartsWith("bcn_mar_blau~0~", rooms.RoomTypes[0].RoomTypeCode);
+
+            RoomsType refundable = rooms.RoomTypes[0];
+            Assert.False(refundable.NonRefundable);
+            Assert.Equal(FreeUntil(5), refundable.CnxPolicy);
+            CancelPenaltyType penalty = Assert.Single(refundable.CancelPolicies.CancelPenalties);
+            Assert.Equal(270.00m, penalty.AmountPercent.Amount);
+            Assert.Equal(Requests.Checkin.AddDays(-4), penalty.Start);
+            Assert.Equal(Requests.Checkin, penalty.End);
+
+            RoomsType nonRefundable = rooms.RoomTypes[2];
+            Assert.True(nonRefundable.NonRefundable);
+            Assert.Equal("Non Refundable", nonRefundable.CnxPolicy);
+            Assert.Equal(540.00m, Assert.Single(nonRefundable.CancelPolicies.CancelPenalties).AmountPercent.Amount);
+        }
+
+        [Fact]
+        public void HotelCodesListTheRegionHotels()
+        {
+            Assert.Equal(new[] { "mad_plaza_suites", "mad_hostal_retiro" }, new RateHawk().GetRateHawkHotelCode(Requests.Search("CODES-1", "2998", 102)));
+        }
+
+        private HotelBookRS BookRoom(string traceId, int room)
+        {
+            HotelRoomRS rooms = Requests.Read<HotelRoomRS>(hotel.Price(Requests.Search(traceId, "2734", 101, "5001|bcn_mar_blau", "PRICE"), "5001|bcn_mar_blau"));
+            return Requests.Read<HotelBookRS>(hotel.Book(Requests.Book(traceId, rooms.RoomTypes[room].RoomTypeCode)));
+        }
+
+        [Fact]
+        public void BookReservesThePricedRoom()
+        {
+            HotelBookRS booking = BookRoom("BOOK-1", 0);
+
+            Assert.Equal("Success", booking.Status);
+            Assert.Equal("FB-BOOK-1", booking.FileBookingId);
+            Assert.Matches(@"^RHK\d{14}-\d+$", booking.SupplierRef);
+        }
+
+        [Fact]
+        public void CancelChargesThePenaltyThatAppliesToday()
+        {
+            HotelBookRS booking = BookRoom("CANCEL-1", 2);
+
+            HotelCancelRQRS cancel = new HotelCancelRQRS { TraceId = "CANCEL-1", FileBookingId = booking.FileBookingId, AgentSupplierMapping = Requests.Mapping(), SupplierRef = booking.SupplierRef };
+            HotelCancelRQRS result = Requests.Read<HotelCancelRQRS>(hotel.CancelBookingRQRS(cancel));
+
+            Assert.Equal("Confirmed", result.CancelStatus);
+            Assert.Equal(540.00m, result.CancellationCharge);
+        }
+    }
+}
