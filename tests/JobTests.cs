@@ -72,10 +72,15 @@ namespace HotelBookingEngine.Tests
             Assert.Equal("BB", response.Filter.Meals);
         }
 
+        private HotelRoomRS PriceMarBlau(string traceId)
+        {
+            return Requests.Read<HotelRoomRS>(hotel.Price(Requests.Search(traceId, "2734", 101, "5001|bcn_mar_blau", "PRICE"), "5001|bcn_mar_blau"));
+        }
+
         [Fact]
         public void PriceListsTheHotelRoomsWithTheirCancelPolicies()
         {
-            HotelRoomRS rooms = Requests.Read<HotelRoomRS>(hotel.Price(Requests.Search("PRICE-1", "2734", 101, "5001|bcn_mar_blau", "PRICE"), "5001|bcn_mar_blau"));
+            HotelRoomRS rooms = PriceMarBlau("PRICE-1");
 
             Assert.Equal("Hotel Mar Blau", rooms.HotelName);
             Assert.Equal("Barcelona", rooms.CityName);
@@ -105,7 +110,7 @@ namespace HotelBookingEngine.Tests
 
         private HotelBookRS BookRoom(string traceId, int room)
         {
-            HotelRoomRS rooms = Requests.Read<HotelRoomRS>(hotel.Price(Requests.Search(traceId, "2734", 101, "5001|bcn_mar_blau", "PRICE"), "5001|bcn_mar_blau"));
+            HotelRoomRS rooms = PriceMarBlau(traceId);
             return Requests.Read<HotelBookRS>(hotel.Book(Requests.Book(traceId, rooms.RoomTypes[room].RoomTypeCode)));
         }
 
