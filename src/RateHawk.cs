@@ -181,8 +181,13 @@ namespace HotelSources
                     int SupplierCount = 0, ParseCount = 0;
                     searchRS = Audit.FetchHotelXml("RateHawk/Search/RS_" + traceid, "json");
 
-                    List<Hotel> hotels = JsonConvert.DeserializeObject<List<Hotel>>(searchRS);
-                    GetSearchRS_V3(hotels, ref response, ref SupplierCount, ref ParseCount);
+                    if (searchRS.StartsWith("{\"HotelResults\""))
+                        GetSearchRS(searchRS, ref response, ref SupplierCount, ref ParseCount);
+                    else
+                    {
+                        List<Hotel> hotels = JsonConvert.DeserializeObject<List<Hotel>>(searchRS);
+                        GetSearchRS_V3(hotels, ref response, ref SupplierCount, ref ParseCount);
+                    }
                   
                 }
                 catch (Exception ex)

@@ -51,6 +51,15 @@ namespace HotelBookingEngine.Tests
                 "0|mad_hostal_retiro Hostal Retiro Madrid 144.00",
                 "0|mad_plaza_suites Plaza Suites Madrid 630.00"
             }, stays);
+
+            HotelSearchRQ narrowed = Requests.Search("REGIONS-1", "2734,2998", 0);
+            narrowed.Request.MealType = "BB";
+            HotelSearchRS breakfast = Requests.EmptyReply();
+            hotel.Search(narrowed, ref breakfast);
+
+            Assert.Equal(new[] { "0|bcn_gothic_inn 225.00", "0|bcn_mar_blau 360.00", "0|mad_plaza_suites 630.00" },
+                breakfast.HotelStays.OrderBy(s => s.BasicPropertyInfo.HotelCode).Select(s => s.BasicPropertyInfo.HotelCode + " " + s.TotalAmount));
+            Assert.Equal("BB", breakfast.Filter.Meals);
         }
 
         [Fact]
