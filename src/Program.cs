@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Serialization;
 using Core;
 using HotelSources;
@@ -30,6 +31,15 @@ namespace HotelBookingEngine
                     HotelSearchRS response = new HotelSearchRS { HotelStays = new List<HotelStay>(), Filter = new FilterType() };
                     hotel.Search(Read<HotelSearchRQ>(args[1]), ref response);
                     Console.WriteLine(Common.Serialize(response));
+                    // The adapter saves a search's reply in a background task, read back when a meal type narrows
+                    // the search: let it finish before the process ends.
+                    int available, workers, io;
+                    do
+                    {
+                        Thread.Sleep(50);
+                        ThreadPool.GetMaxThreads(out workers, out io);
+                        ThreadPool.GetAvailableThreads(out available, out io);
+                    } while (available < workers);
                     break;
                 case "price":
                     HotelSearchRQ priceRequest = Read<HotelSearchRQ>(args[1]);
