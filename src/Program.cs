@@ -34,10 +34,10 @@ namespace HotelBookingEngine
                     // The adapter saves a search's reply in a background task, read back when a meal type narrows
                     // the search: let it finish before the process ends.
                     int available, workers, io;
+                    ThreadPool.GetMaxThreads(out workers, out io);
                     do
                     {
                         Thread.Sleep(50);
-                        ThreadPool.GetMaxThreads(out workers, out io);
                         ThreadPool.GetAvailableThreads(out available, out io);
                     } while (available < workers);
                     break;
