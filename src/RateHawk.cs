@@ -394,7 +394,7 @@ namespace HotelSources
                 sbHotelCodesFilter.Append("\"Hotels\": [");
 
                 DataSet dtHotel = new DataSet();
-                if (string.IsNullOrEmpty(_searchRequest.Request.MealType))
+                if (!searchRS.StartsWith("{\"HotelResults\""))
                     searchRS = "{\"HotelResults\":[" + searchRS + "]}";
                 JavaScriptSerializer _javaSearializer = new JavaScriptSerializer();
                 _javaSearializer = new JavaScriptSerializer();

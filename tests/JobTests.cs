@@ -60,6 +60,12 @@ namespace HotelBookingEngine.Tests
             Assert.Equal(new[] { "0|bcn_gothic_inn 225.00", "0|bcn_mar_blau 360.00", "0|mad_plaza_suites 630.00" },
                 breakfast.HotelStays.OrderBy(s => s.BasicPropertyInfo.HotelCode).Select(s => s.BasicPropertyInfo.HotelCode + " " + s.TotalAmount));
             Assert.Equal("BB", breakfast.Filter.Meals);
+
+            HotelSearchRS again = Requests.EmptyReply();
+            hotel.Search(Requests.Search("REGIONS-1", "2734,2998", 0), ref again);
+
+            Assert.Equal(4, again.HotelStays.Count);
+            Assert.Equal(new[] { "AI", "BB", "HB", "RO" }, again.Filter.Meals.Split(',').OrderBy(m => m));
         }
 
         [Fact]
