@@ -73,6 +73,7 @@ namespace RateHawkStub
                     using (StreamReader reader = new StreamReader(context.Request.InputStream))
                         data = reader.ReadToEnd();
                 JObject request = string.IsNullOrWhiteSpace(data) ? new JObject() : Parse(data);
+                request["account"] = Account(context.Request.Headers["Authorization"]);
                 if (path == "v2/region/hotel/list")
                     reply = Result(new JObject { ["ids"] = new JArray(Region(request["region_id"])["hotels"].Select(h => h["id"])) });
                 else if (path == "v2/hotel/rates")
@@ -134,6 +135,15 @@ namespace RateHawkStub
         private static JObject Error(string message)
         {
             return new JObject { ["errors"] = new JArray(message), ["result"] = null };
+        }
+
+        /// <summary>
+        /// The user of the call's Basic authorization: orders are kept under the account that made them.
+        /// </summary>
+        private static string Account(string authorization)
+        {
+            string basic = (authorization ?? string.Empty).Replace("Basic ", string.Empty);
+            return Encoding.UTF8.GetString(Convert.FromBase64String(basic)).Split(':')[0];
         }
 
         private JToken Region(JToken regionId)
@@ -248,6 +258,7 @@ namespace RateHawkStub
                 JObject order = new JObject
                 {
                     ["partner_order_id"] = partnerOrderId,
+                    ["account"] = request["account"],
                     ["order_id"] = ++lastOrderId,
                     ["status"] = "ok",
                     ["rate"] = Rate(hotel, index, Day(hash[2]), Day(hash[3]), int.Parse(hash[4]))
@@ -260,7 +271,7 @@ namespace RateHawkStub
         private JObject FindOrder(JObject request)
         {
             lock (orders)
-                return orders.TryGetValue((string)request["partner_order_id"] ?? string.Empty, out JObject order)
+                return orders.TryGetValue((string)request["partner_order_id"] ?? string.Empty, out JObject order) && (string)order["account"] == (string)request["account"]
                     ? order
                     : throw new ArgumentException("unknown order: " + request["partner_order_id"]);
         }
