@@ -20,8 +20,8 @@ namespace HotelSources
     public class RateHawk : IHotel
     {
         private HotelSearchRQ _searchRequest;
-        public static string _userName = string.Empty;
-        public static string _password = string.Empty;
+        public string _userName = string.Empty;
+        public string _password = string.Empty;
         public static string HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v2/";
         private string traceid = string.Empty;
         DataSet TempHotelList = new DataSet();

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Core;
 using HotelSources;
 using Xunit;
@@ -130,9 +131,16 @@ namespace HotelBookingEngine.Tests
         }
 
         [Fact]
-        public void BookReservesThePricedRoom()
+        public async Task BookReservesThePricedRoom()
         {
-            HotelBookRS booking = BookRoom("BOOK-1", 0);
+            // Another agent's request, while the booking waits to ask for the order's status, leaves the booking's account as it was.
+            Task<HotelBookRS> booked = Task.Run(() => BookRoom("BOOK-1", 0));
+            await Task.Delay(3000);
+            HotelSearchRQ other = Requests.Search("BOOK-OTHER", "2734", 101);
+            other.AgentSupplierMapping[0].UserName = "other-agent";
+            HotelSearchRS response = Requests.EmptyReply();
+            new RateHawk().Search(other, ref response);
+            HotelBookRS booking = await booked;
 
             Assert.Equal("Success", booking.Status);
             Assert.Equal("FB-BOOK-1", booking.FileBookingId);
