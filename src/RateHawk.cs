@@ -342,7 +342,7 @@ namespace HotelSources
                 }
             }
             searchRQ.Append("{");
-            if (!string.IsNullOrEmpty(request.HotelCity.RateHawkHC))
+            if (!string.IsNullOrEmpty(request.HotelCity.RateHawkHC) || !string.IsNullOrEmpty(Code))
             {
                 if (!string.IsNullOrEmpty(combinedId))
                 {
