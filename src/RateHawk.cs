@@ -498,7 +498,8 @@ namespace HotelSources
                                 if ((Amount == 0 || Amount > Convert.ToDecimal(rateBookHash)))
                                 {
                                     BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(_BoardBasis.ToString());
-                                    AmenitiesDeadLine[0] = rateDet.cancellation_info.free_cancellation_before != null ? Convert.ToDateTime(rateDet.cancellation_info.free_cancellation_before) : DateTime.Now;
+                                    for (int room = 0; room < AmenitiesDeadLine.Length; room++)
+                                        AmenitiesDeadLine[room] = rateDet.cancellation_info.free_cancellation_before != null ? Convert.ToDateTime(rateDet.cancellation_info.free_cancellation_before) : DateTime.Now;
                                     Amount = Math.Round(Convert.ToDecimal(rateBookHash), 2);
                                 }
                             }

@@ -67,6 +67,16 @@ namespace HotelBookingEngine.Tests
 
             Assert.Equal(4, again.HotelStays.Count);
             Assert.Equal(new[] { "AI", "BB", "HB", "RO" }, again.Filter.Meals.Split(',').OrderBy(m => m));
+
+            HotelSearchRQ twoRooms = Requests.Search("REGIONS-2", "2734,2998", 0);
+            twoRooms.Request.Rooms.Add(twoRooms.Request.Rooms[0]);
+            HotelSearchRS both = Requests.EmptyReply();
+            hotel.Search(twoRooms, ref both);
+
+            Assert.Equal(4, both.HotelStays.Count);
+            HotelStay marBlau = both.HotelStays.Single(s => s.BasicPropertyInfo.HotelCode == "0|bcn_mar_blau");
+            Assert.Equal(540.00m, marBlau.TotalAmount);
+            Assert.Equal(FreeUntil(4), marBlau.BasicPropertyInfo.CnxPolicy);
         }
 
         [Fact]
