@@ -620,7 +620,7 @@ namespace HotelSources
 
                     foreach (var rate in hotel.rates)
                     {
-                        if (rate.rate_price != null && decimal.TryParse(rate.rate_price.ToString(), out decimal amt))
+                        if (rate.rate_price != null && decimal.TryParse(rate.rate_price.ToString(), out decimal amt) && (requestedMeals == null || requestedMeals.Contains(MapHotelBoardBasis.GetMappedBoardBasis(rate.meal.Replace("nomeal", "Room Only")))))
                         {
                             if (amt < cheapestAmount)
                             {

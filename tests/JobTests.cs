@@ -93,8 +93,9 @@ namespace HotelBookingEngine.Tests
             HotelSearchRS response = Requests.EmptyReply();
             hotel.Search(narrowed, ref response);
 
-            HotelStay stay = Assert.Single(response.HotelStays);
-            Assert.Equal("5002|bcn_gothic_inn", stay.BasicPropertyInfo.HotelCode);
+            // Mar Blau's cheapest rate is room only; its cheapest with breakfast stays.
+            Assert.Equal(new[] { "5001|bcn_mar_blau 360.00", "5002|bcn_gothic_inn 225.00" },
+                response.HotelStays.OrderBy(s => s.BasicPropertyInfo.HotelCode).Select(s => s.BasicPropertyInfo.HotelCode + " " + s.TotalAmount));
             Assert.Equal("BB", response.Filter.Meals);
         }
 
