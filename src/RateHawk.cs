@@ -98,6 +98,8 @@ namespace HotelSources
                                             rateHawk151_HotelCodes = rateHawk151_HotelCodes == null ? new List<string>() : rateHawk151_HotelCodes;
                                             rateHawk151_HotelCodes.Add(_searchRequest.Request.HotelCity.RateHawkHC.ToString());
                                         }
+                                        else
+                                            rateHawk151_HotelCodes = new List<string> { _searchRequest.Request.HotelRef.HotelId.Split('|').Last() };
                                     }
                                 }
                                 List<Task> tasks = new List<Task>();

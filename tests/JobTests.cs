@@ -80,6 +80,22 @@ namespace HotelBookingEngine.Tests
         }
 
         [Fact]
+        public void SearchOneHotelWithOrWithoutItsCityHotelCode()
+        {
+            HotelSearchRS withCode = Requests.EmptyReply(), withoutCode = Requests.EmptyReply();
+            hotel.Search(Requests.Search("HOTEL-1", "2734", 101, "5001|bcn_mar_blau"), ref withCode);
+            HotelSearchRQ search = Requests.Search("HOTEL-2", "2734", 101, "5001|bcn_mar_blau");
+            search.Request.HotelCity.RateHawkHC = null;
+            hotel.Search(search, ref withoutCode);
+
+            foreach (HotelSearchRS response in new[] { withCode, withoutCode })
+            {
+                HotelStay stay = Assert.Single(response.HotelStays);
+                Assert.Equal("5001|bcn_mar_blau 270.00", stay.BasicPropertyInfo.HotelCode + " " + stay.TotalAmount);
+            }
+        }
+
+        [Fact]
         public void MealTypeNarrowsTheEarlierSearch()
         {
             HotelSearchRS first = Requests.EmptyReply();
