@@ -22,6 +22,7 @@ namespace HotelSources
         private HotelSearchRQ _searchRequest;
         public string _userName = string.Empty;
         public string _password = string.Empty;
+        [ThreadStatic]
         public static string HotelActionURL = ConfigurationManager.AppSettings["RateHawkApiUrl"] + "v2/";
         private string traceid = string.Empty;
         DataSet TempHotelList = new DataSet();
@@ -167,8 +168,10 @@ namespace HotelSources
                         if(resultroot?.result?.hotels != null)
                             hotelList.AddRange(resultroot.result.hotels);
                     }
-                    catch(Exception)
-                    { }
+                    catch(Exception ex)
+                    {
+                        Audit.Add(traceid, EventType.SearchRQ.ToString(), "exception while parsing rates response: Exception - " + ex.Message, ex.ToString(), "RateHawk", false, "", result);
+                    }
                 }
             }
         }
@@ -559,6 +562,7 @@ namespace HotelSources
                     }
                 }
                 Dictionary<string, DataRow> newHotels = null;
+                TempHotelList = new HotelStaticData { HotelSource = HotelSource.RateHawk, CountryCode = _searchRequest.Request.HotelCity.CountryCode }.GetTempHotelList();
                 if (TempHotelList?.Tables.Count > 0)
                 {
                     newHotels = TempHotelList.Tables[0]
