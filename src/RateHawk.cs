@@ -83,24 +83,24 @@ namespace HotelSources
                             {
                                 
                                 string searchRQ = string.Empty;
-                                List<string> rateHawk151_HotelCodes = null ;
+                                List<string> rateHawkHotelCodes = null ;
                                 if (pSearchRequest.Request.HotelCity.GTCityId == 47113)
                                 {
-                                    rateHawk151_HotelCodes = HotelStaticData.GetHotelId("RateHawk", _searchRequest.Request.HotelCity.GTCityId).Take(1500).ToList();
+                                    rateHawkHotelCodes = HotelStaticData.GetHotelId("RateHawk", _searchRequest.Request.HotelCity.GTCityId).Take(1500).ToList();
                                 }
                                 else
                                 {
                                     if (_searchRequest.Request.HotelRef == null && string.IsNullOrEmpty(_searchRequest.Request.HotelRef?.HotelId))
-                                        rateHawk151_HotelCodes = HotelStaticData.GetHotelId("RateHawk", _searchRequest.Request.HotelCity.GTCityId).ToList();
+                                        rateHawkHotelCodes = HotelStaticData.GetHotelId("RateHawk", _searchRequest.Request.HotelCity.GTCityId).ToList();
                                     else
                                     {
                                         if (!string.IsNullOrEmpty(_searchRequest.Request.HotelCity.RateHawkHC))
                                         {
-                                            rateHawk151_HotelCodes = rateHawk151_HotelCodes == null ? new List<string>() : rateHawk151_HotelCodes;
-                                            rateHawk151_HotelCodes.Add(_searchRequest.Request.HotelCity.RateHawkHC.ToString());
+                                            rateHawkHotelCodes = rateHawkHotelCodes == null ? new List<string>() : rateHawkHotelCodes;
+                                            rateHawkHotelCodes.Add(_searchRequest.Request.HotelCity.RateHawkHC.ToString());
                                         }
                                         else
-                                            rateHawk151_HotelCodes = new List<string> { _searchRequest.Request.HotelRef.HotelId.Split('|').Last() };
+                                            rateHawkHotelCodes = new List<string> { _searchRequest.Request.HotelRef.HotelId.Split('|').Last() };
                                     }
                                 }
                                 List<Task> tasks = new List<Task>();
@@ -108,10 +108,10 @@ namespace HotelSources
                                 int j = 0;
                                 StringBuilder sbsearchRQ = new StringBuilder();
                                 sbsearchRQ.Append("[");
-                                for (int i=0; i < Math.Ceiling((rateHawk151_HotelCodes.Count) / 300.00); i++)
+                                for (int i=0; i < Math.Ceiling((rateHawkHotelCodes.Count) / 300.00); i++)
                                 {
-                                    var rateHawk151 = rateHawk151_HotelCodes.Skip(j).Take(300).ToList();
-                                    _searchRequest.Request.HotelCity.RateHawkHC = string.Join(",", rateHawk151);
+                                    var hotelCodesBatch = rateHawkHotelCodes.Skip(j).Take(300).ToList();
+                                    _searchRequest.Request.HotelCity.RateHawkHC = string.Join(",", hotelCodesBatch);
                                     string _searchRQ = GetSearchRQ();
                                     sbsearchRQ.Append(_searchRQ);
                                     sbsearchRQ.Append(",");
@@ -214,8 +214,8 @@ namespace HotelSources
             {
                 if (GetSupplierRS(HotelList, SearchUrl, ref HotelList))
                 {
-                    JavaScriptSerializer _javaSearializer = new JavaScriptSerializer();
-                    HotelLists _HotelList = _javaSearializer.Deserialize<HotelLists>(HotelList);
+                    JavaScriptSerializer _javaSerializer = new JavaScriptSerializer();
+                    HotelLists _HotelList = _javaSerializer.Deserialize<HotelLists>(HotelList);
                     if (_HotelList.result != null)
                     {
                         HotelList = string.Empty;
@@ -401,9 +401,9 @@ namespace HotelSources
                 DataSet dtHotel = new DataSet();
                 if (!searchRS.StartsWith("{\"HotelResults\""))
                     searchRS = "{\"HotelResults\":[" + searchRS + "]}";
-                JavaScriptSerializer _javaSearializer = new JavaScriptSerializer();
-                _javaSearializer = new JavaScriptSerializer();
-                _javaSearializer.MaxJsonLength = Int32.MaxValue;
+                JavaScriptSerializer _javaSerializer = new JavaScriptSerializer();
+                _javaSerializer = new JavaScriptSerializer();
+                _javaSerializer.MaxJsonLength = Int32.MaxValue;
                 Root searchResult = JsonConvert.DeserializeObject<Root>(searchRS.ToString());
                 List<string> HotelCodes = new List<string>();
                 if (_searchRequest.dsHotelData == null)
@@ -484,7 +484,7 @@ namespace HotelSources
                                 continue;
                             }
                         }
-                        string rateBookHash = string.Empty, BoardBasis = string.Empty;
+                        string ratePrice = string.Empty, BoardBasis = string.Empty;
                         decimal Amount = 0;
                         DateTime[] AmenitiesDeadLine = new DateTime[_searchRequest.Request.Rooms.Count()];
                         foreach (var rateDet in hotels.rates)
@@ -499,13 +499,13 @@ namespace HotelSources
                                 if (_HotelStay.BasicPropertyInfo.Meals == null || !_HotelStay.BasicPropertyInfo.Meals.Contains(_BoardBasis))
                                     _HotelStay.BasicPropertyInfo.Meals = _HotelStay.BasicPropertyInfo.Meals + (!string.IsNullOrEmpty(_HotelStay.BasicPropertyInfo.Meals) ? "," : "") + _BoardBasis;
 
-                                rateBookHash = rateDet.rate_price.ToString();
-                                if ((Amount == 0 || Amount > Convert.ToDecimal(rateBookHash)))
+                                ratePrice = rateDet.rate_price.ToString();
+                                if ((Amount == 0 || Amount > Convert.ToDecimal(ratePrice)))
                                 {
                                     BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(_BoardBasis.ToString());
                                     for (int room = 0; room < AmenitiesDeadLine.Length; room++)
                                         AmenitiesDeadLine[room] = rateDet.cancellation_info.free_cancellation_before != null ? Convert.ToDateTime(rateDet.cancellation_info.free_cancellation_before) : DateTime.Now;
-                                    Amount = Math.Round(Convert.ToDecimal(rateBookHash), 2);
+                                    Amount = Math.Round(Convert.ToDecimal(ratePrice), 2);
                                 }
                             }
                         }
@@ -543,10 +543,10 @@ namespace HotelSources
 
                 var hotelDict = new Dictionary<string, DataRow>();
                 var hotelDataTable = _searchRequest.dsHotelData.Tables[0];
-                var rawCode = "RateHawk";
+                var supplierColumn = "RateHawk";
                 foreach (DataRow row in hotelDataTable.Rows)
                 {
-                    var rawValue = row[rawCode]?.ToString();
+                    var rawValue = row[supplierColumn]?.ToString();
 
                     if (string.IsNullOrWhiteSpace(rawValue)) continue;
 
@@ -590,7 +590,7 @@ namespace HotelSources
                     supplierCount++;
                     HotelStay stay = new HotelStay { SourceId = (int)HotelSource.RateHawk, BasicPropertyInfo = new BasicPropertyInfoType { HotelCode = hotel.id } };
 
-                    HotelProperty.GetCommonHotelInfo_V1(hotelDict, ref response, ref stay, rawCode);
+                    HotelProperty.GetCommonHotelInfo_V1(hotelDict, ref response, ref stay, supplierColumn);
                     if (string.IsNullOrEmpty(stay.BasicPropertyInfo.HotelCode.Split('|')[0]))
                     {
                         continue;
@@ -683,9 +683,9 @@ namespace HotelSources
             {
                 JObject json = (JObject)JsonConvert.DeserializeObject(pPriceRS);
                 var results = json["HotelResults"];
-                JavaScriptSerializer _javaSearializer = new JavaScriptSerializer();
+                JavaScriptSerializer _javaSerializer = new JavaScriptSerializer();
                 string[] ArrayhotelId = _searchRequest.Request.HotelRef.HotelId.Split('|');
-                string BookingHash = string.Empty;
+                string taxNotes = string.Empty;
                 HotelRoomRS hotelRoomRS = new HotelRoomRS();
                 List<RoomsType> Roomslist = new List<RoomsType>();
                 List<RoomsType> lstRoomTypes = null;
@@ -699,11 +699,11 @@ namespace HotelSources
                 Request request = _searchRequest.Request;
                 if (results != null)
                 {
-                    foreach (var znresult in results)
+                    foreach (var hotelResultToken in results)
                     {                        
-                        _javaSearializer = new JavaScriptSerializer();
-                        _javaSearializer.MaxJsonLength = Int32.MaxValue;
-                        HotelResults hotelResult = _javaSearializer.Deserialize<HotelResults>(znresult.ToString());
+                        _javaSerializer = new JavaScriptSerializer();
+                        _javaSerializer.MaxJsonLength = Int32.MaxValue;
+                        HotelResults hotelResult = _javaSerializer.Deserialize<HotelResults>(hotelResultToken.ToString());
                         foreach (var hotel in hotelResult.result.hotels)
                         {
                             if (hotelId.Split(',').Select(id => id.Trim()).Contains(hotel.id.ToString()))
@@ -852,7 +852,7 @@ namespace HotelSources
                                     lstBoardTypes = new List<string>();
 
                                     roomtype = new RoomsType();
-                                    BookingHash = string.Empty;
+                                    taxNotes = string.Empty;
                                     for (int i = 0; i < request.Rooms.Count(); i++)
                                     {
                                         if (_rate.room_name != null)
@@ -861,26 +861,26 @@ namespace HotelSources
                                             lstBoardTypes.Add(_rate.meal.Replace("nomeal", "Room Only").ToString().Replace("breakfast","Bed & Breakfast"));
                                     }
 
-                                    foreach (var operation in _rate.payment_options.payment_types)
+                                    foreach (var paymentType in _rate.payment_options.payment_types)
                                     {
-                                        if (operation.tax_data.taxes != null)
+                                        if (paymentType.tax_data.taxes != null)
                                         {
-                                            foreach (var tax in operation.tax_data.taxes)
+                                            foreach (var tax in paymentType.tax_data.taxes)
                                             {
                                                 if (tax.included_by_supplier)
                                                 {
-                                                    BookingHash = BookingHash + (string.IsNullOrEmpty(BookingHash) ? "" : "<br/>") + tax.currency_code + " " + tax.amount + "-- " + tax.trans_key.Replace("_", " ") + " is included in the room rate.";
+                                                    taxNotes = taxNotes + (string.IsNullOrEmpty(taxNotes) ? "" : "<br/>") + tax.currency_code + " " + tax.amount + "-- " + tax.trans_key.Replace("_", " ") + " is included in the room rate.";
                                                 }
                                                 else
                                                 {
-                                                    BookingHash = BookingHash + (string.IsNullOrEmpty(BookingHash) ? "" : "<br/>") + tax.currency_code + " " + tax.amount + "-- " + tax.trans_key.Replace("_", " ") + " is not included in the room rate & is payable to the hotel in the local currency";
+                                                    taxNotes = taxNotes + (string.IsNullOrEmpty(taxNotes) ? "" : "<br/>") + tax.currency_code + " " + tax.amount + "-- " + tax.trans_key.Replace("_", " ") + " is not included in the room rate & is payable to the hotel in the local currency";
                                                 }
 
                                             }
                                         }
                                     }
-                                    if (BookingHash != null)
-                                        roomtype.AdditionalDetails += BookingHash;
+                                    if (taxNotes != null)
+                                        roomtype.AdditionalDetails += taxNotes;
                                     if (lstBoardTypes.All(x => x.Contains(_rate.meal.ToString())))
                                         roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(_rate.meal.ToString()).ToUpper();
                                     roomtype.RoomType = HotelRoomsInfo.GetHotelRoomInfo(lstRoomRaw);
@@ -1261,12 +1261,12 @@ namespace HotelSources
             {
                 if (getCredentials(CancelRequest.AgentSupplierMapping))
                 {
-                    StringBuilder canceRQ = new StringBuilder();
-                    canceRQ.Append("{");
-                    canceRQ.Append("\"partner_order_id\":\"" + CancelRequest.SupplierRef.Split('-')[0].Trim() + "\"");
-                    canceRQ.Append("}");
-                    Audit.SaveXml("RateHawk/Cancel/RQ_" + traceid, canceRQ.ToString(), "json");
-                    if (GetSupplierRS(canceRQ.ToString(), "order/cancel?data=" + canceRQ.ToString(), ref responseFromSupplier))
+                    StringBuilder cancelRQ = new StringBuilder();
+                    cancelRQ.Append("{");
+                    cancelRQ.Append("\"partner_order_id\":\"" + CancelRequest.SupplierRef.Split('-')[0].Trim() + "\"");
+                    cancelRQ.Append("}");
+                    Audit.SaveXml("RateHawk/Cancel/RQ_" + traceid, cancelRQ.ToString(), "json");
+                    if (GetSupplierRS(cancelRQ.ToString(), "order/cancel?data=" + cancelRQ.ToString(), ref responseFromSupplier))
                     {
                         try
                         {
@@ -1357,8 +1357,8 @@ namespace HotelSources
                 WebResponse httpResponse = webex.Response;
                 if (webex.Message == "The remote server returned an error: (404) Not Found.")
                 {
-                    StreamReader streatErr = new StreamReader(new System.IO.Compression.GZipStream(httpResponse.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress));
-                    pSearchRS = streatErr.ReadToEnd();
+                    StreamReader streamErr = new StreamReader(new System.IO.Compression.GZipStream(httpResponse.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress));
+                    pSearchRS = streamErr.ReadToEnd();
                     pSearchRS = Audit.SerializeError(pSearchRS, traceid);
                     return false;
                 }
@@ -1440,8 +1440,8 @@ namespace HotelSources
                 WebResponse httpResponse = webex.Response;
                 if (webex.Message == "The remote server returned an error: (404) Not Found.")
                 {
-                    StreamReader streatErr = new StreamReader(new System.IO.Compression.GZipStream(httpResponse.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress));
-                    pSearchRS = streatErr.ReadToEnd();
+                    StreamReader streamErr = new StreamReader(new System.IO.Compression.GZipStream(httpResponse.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress));
+                    pSearchRS = streamErr.ReadToEnd();
                     pSearchRS = Audit.SerializeError(pSearchRS, traceid);
                     return pSearchRS;
                 }
