@@ -72,7 +72,7 @@ namespace HotelSources
                                 });
                                 if (response_multi != null && response_multi.HotelStays != null && response_multi.HotelStays.Count > 0)
                                 {
-                                    response.HotelStays = response.HotelStays.Concat(response_multi.HotelStays.ToList()).ToList();
+                                    response.HotelStays = response.HotelStays.Concat(response_multi.HotelStays).ToList();
                                     Audit.SaveXml("RateHawk/Search/RQ_" + traceid, "{\"HotelRequests\":[" + ObjRequest.ToString() + "]}", "json");
                                     Audit.SaveXml("RateHawk/Search/RS_" + traceid, "{\"HotelResults\":[" + ObjResponse.ToString() + "]}", "json");
                                     Audit.Add(traceid, EventType.SearchRQ.ToString(), "successfull supplier interation", string.Empty, "RateHawk", true, SearchUrl, "---", SupplierCount, ParseCount);
@@ -97,7 +97,7 @@ namespace HotelSources
                                         if (!string.IsNullOrEmpty(_searchRequest.Request.HotelCity.RateHawkHC))
                                         {
                                             rateHawkHotelCodes = rateHawkHotelCodes == null ? new List<string>() : rateHawkHotelCodes;
-                                            rateHawkHotelCodes.Add(_searchRequest.Request.HotelCity.RateHawkHC.ToString());
+                                            rateHawkHotelCodes.Add(_searchRequest.Request.HotelCity.RateHawkHC);
                                         }
                                         else
                                             rateHawkHotelCodes = new List<string> { _searchRequest.Request.HotelRef.HotelId.Split('|').Last() };
@@ -124,8 +124,7 @@ namespace HotelSources
 
                                 var faresTasks = tasks.Cast<Task<string>>().ToArray();
                                 var localHotels = new List<Hotel>();
-                                Task[] ativeTasks = faresTasks;
-                                Task.WaitAll(ativeTasks, TimeSpan.FromSeconds(15));
+                                Task.WaitAll(faresTasks, TimeSpan.FromSeconds(15));
                                 CollectHotels(faresTasks, localHotels);
                                 _hotels.AddRange(localHotels);
                                 Task.Run(() =>
@@ -318,7 +317,7 @@ namespace HotelSources
                 if (GetSupplierRS(tRQ.ToString(), action, ref tRS))
                 {
                     var result = JsonConvert.DeserializeObject<Rootobject>(tRS);
-                    return result.result.ids.ToList();
+                    return result.result.ids;
                 }
             }
             return new List<string>();
@@ -401,11 +400,7 @@ namespace HotelSources
                 DataSet dtHotel = new DataSet();
                 if (!searchRS.StartsWith("{\"HotelResults\""))
                     searchRS = "{\"HotelResults\":[" + searchRS + "]}";
-                JavaScriptSerializer _javaSerializer = new JavaScriptSerializer();
-                _javaSerializer = new JavaScriptSerializer();
-                _javaSerializer.MaxJsonLength = Int32.MaxValue;
-                Root searchResult = JsonConvert.DeserializeObject<Root>(searchRS.ToString());
-                List<string> HotelCodes = new List<string>();
+                Root searchResult = JsonConvert.DeserializeObject<Root>(searchRS);
                 if (_searchRequest.dsHotelData == null)
                 {
                     HotelStaticData htlSData = new HotelStaticData();
@@ -489,7 +484,7 @@ namespace HotelSources
                         DateTime[] AmenitiesDeadLine = new DateTime[_searchRequest.Request.Rooms.Count()];
                         foreach (var rateDet in hotels.rates)
                         {
-                            string _BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(rateDet.meal.Replace("nomeal", "Room Only").ToString());
+                            string _BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(rateDet.meal.Replace("nomeal", "Room Only"));
 
                             if (string.IsNullOrEmpty(_searchRequest.Request.MealType) || _searchRequest.Request.MealType.ToUpper().Split(',').Contains(_BoardBasis))
                             {
@@ -502,7 +497,7 @@ namespace HotelSources
                                 ratePrice = rateDet.rate_price.ToString();
                                 if ((Amount == 0 || Amount > Convert.ToDecimal(ratePrice)))
                                 {
-                                    BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(_BoardBasis.ToString());
+                                    BoardBasis = MapHotelBoardBasis.GetMappedBoardBasis(_BoardBasis);
                                     for (int room = 0; room < AmenitiesDeadLine.Length; room++)
                                         AmenitiesDeadLine[room] = rateDet.cancellation_info.free_cancellation_before != null ? Convert.ToDateTime(rateDet.cancellation_info.free_cancellation_before) : DateTime.Now;
                                     Amount = Math.Round(Convert.ToDecimal(ratePrice), 2);
@@ -511,7 +506,7 @@ namespace HotelSources
                         }
                         if (Amount > 0)
                         {
-                            _HotelStay.BasicPropertyInfo.CnxPolicy = CancelPolicy.getCnxPolicy(AmenitiesDeadLine.Min(d => d), _searchRequest.Agent.PrePaymentDeadline); ;
+                            _HotelStay.BasicPropertyInfo.CnxPolicy = CancelPolicy.getCnxPolicy(AmenitiesDeadLine.Min(), _searchRequest.Agent.PrePaymentDeadline);
                             if (_HotelStay.BasicPropertyInfo.BedType == null || !_HotelStay.BasicPropertyInfo.BedType.Contains(BoardBasis))
                                 _HotelStay.BasicPropertyInfo.BedType = _HotelStay.BasicPropertyInfo.BedType + (!string.IsNullOrEmpty(_HotelStay.BasicPropertyInfo.BedType) ? "," : "") + BoardBasis;
 
@@ -626,7 +621,7 @@ namespace HotelSources
 
                     foreach (var rate in hotel.rates)
                     {
-                        if (rate.rate_price != null && decimal.TryParse(rate.rate_price.ToString(), out decimal amt) && (requestedMeals == null || requestedMeals.Contains(MapHotelBoardBasis.GetMappedBoardBasis(rate.meal.Replace("nomeal", "Room Only")))))
+                        if (rate.rate_price != null && decimal.TryParse(rate.rate_price, out decimal amt) && (requestedMeals == null || requestedMeals.Contains(MapHotelBoardBasis.GetMappedBoardBasis(rate.meal.Replace("nomeal", "Room Only")))))
                         {
                             if (amt < cheapestAmount)
                             {
@@ -688,8 +683,6 @@ namespace HotelSources
                 string taxNotes = string.Empty;
                 HotelRoomRS hotelRoomRS = new HotelRoomRS();
                 List<RoomsType> Roomslist = new List<RoomsType>();
-                List<RoomsType> lstRoomTypes = null;
-                List<RoomsType> roomTypeList = new List<RoomsType>();
                 BasicAmenity roomAmenities = new BasicAmenity();
                 string otherFacilities = string.Empty;
                 hotelRoomRS.EchoToken = _searchRequest.EchoToken;
@@ -716,7 +709,7 @@ namespace HotelSources
                                 {
                                     _HotelProp = JsonConvert.DeserializeObject<Root>(pHotelListRS);
                                 }
-                                hotelRoomRS.HotelCode = hotel.id.ToString();                                
+                                hotelRoomRS.HotelCode = hotel.id;                                
                                 HotelStaticData htlStatic = new HotelStaticData();
                                 if (ArrayhotelId[0] != "0")
                                 {
@@ -732,7 +725,7 @@ namespace HotelSources
                                     {
                                         htlStatic = new HotelStaticData();
                                         htlStatic.HotelSource = HotelSource.RateHawk;
-                                        htlStatic.Id = hotel.id.ToString();
+                                        htlStatic.Id = hotel.id;
                                         dtHotel = htlStatic.GetTempHotelList_HotelWise();
                                     }
                                     try
@@ -740,7 +733,7 @@ namespace HotelSources
                                         DataRow drHotel = dtHotel.Tables[0].Select("HotelCode='" + hotelRoomRS.HotelCode + "'")[0];
                                         if (drHotel != null)
                                         {
-                                            hotelRoomRS.HotelCode = "0|" + hotel.id.ToString();
+                                            hotelRoomRS.HotelCode = "0|" + hotel.id;
                                             hotelRoomRS.HotelName = Convert.ToString(drHotel["HotelName"]);
                                             if (drHotel["StarRating"] != DBNull.Value) hotelRoomRS.StarRating = Convert.ToString(drHotel["StarRating"]);
                                             if (drHotel["HotelPicture"] != DBNull.Value)
@@ -768,8 +761,6 @@ namespace HotelSources
                                             if (dtHotel.Tables[1] != null)
                                             {
                                                 string roomFacilities = string.Empty;
-                                                BasicAmenity rAmenities = new BasicAmenity();
-                                                string otherFrcltes = string.Empty;
                                                 hotelRoomRS.Facilities = new List<HotelFacilities>();
                                                 foreach (DataRow dr in dtHotel.Tables[1].Rows)
                                                 {
@@ -804,18 +795,17 @@ namespace HotelSources
                                     {
                                         hotelRoomRS.Images = new Image[_HotelProp.data.images.Count];
                                         hotelRoomRS.Images[0] = new Image();
-                                        hotelRoomRS.Images[0].Url = Convert.ToString(hI.ToString().Replace("{size}", "1024x768"));
+                                        hotelRoomRS.Images[0].Url = hI.Replace("{size}", "1024x768");
                                         imgCount++;
                                     }
                                     else
                                     {
                                         hotelRoomRS.Images[imgCount] = new Image();
-                                        hotelRoomRS.Images[imgCount].Url = Convert.ToString(hI.ToString().Replace("{size}", "1024x768"));
+                                        hotelRoomRS.Images[imgCount].Url = hI.Replace("{size}", "1024x768");
                                         imgCount++;
                                     }
                                 }
                                 string roomAmenit = string.Empty;
-                                string otherFacilits = string.Empty;
                                 hotelRoomRS.Facilities = new List<HotelFacilities>();
                                 foreach (var aGroups in _HotelProp.data.amenity_groups)
                                 {
@@ -830,7 +820,7 @@ namespace HotelSources
                                     {
                                         foreach (var amen in aGroups.amenities)
                                         {
-                                            hotelRoomRS.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(aGroups.group_name), Description = amen, Value = amen });
+                                            hotelRoomRS.Facilities.Add(new HotelFacilities() { Type = aGroups.group_name, Description = amen, Value = amen });
                                         }    
                                     }
                                 }
@@ -840,7 +830,6 @@ namespace HotelSources
                                 hotelRoomRS.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
                                 HotelProperty.GetCityInfo(ref hotelRoomRS, _searchRequest.Request.HotelCity);
                                 //RoomList 
-                                RoomsType room = new RoomsType();
                                 Roomslist = new List<RoomsType>();
                                 List<string> lstRoomRaw = new List<string>();
                                 List<string> lstBoardTypes = new List<string>();
@@ -851,14 +840,13 @@ namespace HotelSources
                                     lstRoomRaw = new List<string>();
                                     lstBoardTypes = new List<string>();
 
-                                    roomtype = new RoomsType();
                                     taxNotes = string.Empty;
                                     for (int i = 0; i < request.Rooms.Count(); i++)
                                     {
                                         if (_rate.room_name != null)
                                             lstRoomRaw.Add(_rate.room_name);
                                         if (_rate.meal != null)
-                                            lstBoardTypes.Add(_rate.meal.Replace("nomeal", "Room Only").ToString().Replace("breakfast","Bed & Breakfast"));
+                                            lstBoardTypes.Add(_rate.meal.Replace("nomeal", "Room Only").Replace("breakfast","Bed & Breakfast"));
                                     }
 
                                     foreach (var paymentType in _rate.payment_options.payment_types)
@@ -881,19 +869,17 @@ namespace HotelSources
                                     }
                                     if (taxNotes != null)
                                         roomtype.AdditionalDetails += taxNotes;
-                                    if (lstBoardTypes.All(x => x.Contains(_rate.meal.ToString())))
-                                        roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(_rate.meal.ToString()).ToUpper();
+                                    if (lstBoardTypes.All(x => x.Contains(_rate.meal)))
+                                        roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(_rate.meal).ToUpper();
                                     roomtype.RoomType = HotelRoomsInfo.GetHotelRoomInfo(lstRoomRaw);
                                     roomtype.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(lstBoardTypes);
-                                    roomtype.NonRefundable = _rate.non_refundable != null && _rate.non_refundable.ToString().ToLower() == "true" ? true : false;
+                                    roomtype.NonRefundable = _rate.non_refundable != null && _rate.non_refundable.ToString().ToLower() == "true";
                                     roomtype.TotalPrice = Math.Round(Convert.ToDecimal(_rate.rate_price), 2);
                                     roomtype.RoomAmenities = roomAmenities;
                                     roomtype.OtherFacilities = otherFacilities;
 
                                     List<CommonCancelPolicy> policyList = new List<CommonCancelPolicy>();
                                     CancelPenaltiesType cancelPenaltiesType = new CancelPenaltiesType();
-                                    AmountPercentType amountPercentType = new AmountPercentType();
-                                    CancelPenaltyType penaltyType = new CancelPenaltyType();
                                     List<CancelPenaltyType> PenaltyType = new List<CancelPenaltyType>();
                                     List<Policy> policyRates = _rate.cancellation_info.policies;
                                     string supplierdeadline = string.Empty;
@@ -932,8 +918,8 @@ namespace HotelSources
                                                 }
 
                                                 policy2.Amount = Convert.ToDecimal(policy.penalty.amount.ToString());
-                                                policy2.Start = policy.start_at.HasValue ? Convert.ToDateTime(End) > DateTime.Now ? Convert.ToDateTime(End) : DateTime.Now : DateTime.Now;
-                                                policy2.End = policy.end_at.HasValue ? Convert.ToDateTime(Start) > DateTime.Now ? Convert.ToDateTime(Start) : DateTime.Now : _searchRequest.Request.StayDateRange.Start;
+                                                policy2.Start = policy.start_at.HasValue ? End > DateTime.Now ? End : DateTime.Now : DateTime.Now;
+                                                policy2.End = policy.end_at.HasValue ? Start > DateTime.Now ? Start : DateTime.Now : _searchRequest.Request.StayDateRange.Start;
 
                                                 if (policy2.End != DateTime.Now.Date && policy2.End.ToString("dd/MM/yyyy") == policy2.Start.ToString("dd/MM/yyyy"))
                                                     policy2.End = policy2.End.AddDays(1);
@@ -952,8 +938,7 @@ namespace HotelSources
                                         {
 
                                             CommonCancelPolicy policy = new CommonCancelPolicy();
-                                            HotelBookingEngine.CancelPenaltyType penaltyType2 = new CancelPenaltyType();
-                                            policy.Amount = Math.Round(Convert.ToDecimal(roomtype.TotalPrice), 2);
+                                            policy.Amount = Math.Round(roomtype.TotalPrice, 2);
                                             policy.End = _searchRequest.Request.StayDateRange.Start;
                                             policy.Start = DateTime.Now;
                                             policy.Room = "0";
@@ -965,9 +950,8 @@ namespace HotelSources
                                     else
                                     {
                                         CommonCancelPolicy policy2 = new CommonCancelPolicy();
-                                        HotelBookingEngine.CancelPenaltyType penaltyType2 = new CancelPenaltyType();
 
-                                        policy2.Amount = Math.Round(Convert.ToDecimal(roomtype.TotalPrice), 2);
+                                        policy2.Amount = Math.Round(roomtype.TotalPrice, 2);
                                         policy2.End = _searchRequest.Request.StayDateRange.Start;
                                         policy2.Start = DateTime.Now;
 
@@ -993,19 +977,19 @@ namespace HotelSources
                                         DateList = DateList.Distinct().ToList<string>();
                                         for (int i = 0; i < DateList.Count(); i++)
                                         {
-                                            List<CommonCancelPolicy> cancelPolData = policyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date).ToList<CommonCancelPolicy>();
+                                            List<CommonCancelPolicy> cancelPolData = policyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].Split('_')[1]).Date).ToList<CommonCancelPolicy>();
 
                                             AmountPercentType amountPerc = new AmountPercentType();
                                             CancelPenaltyType penaltyType3 = new CancelPenaltyType();
                                             amountPerc.Amount = cancelPolData.Sum(o => o.Amount);
-                                            if (Math.Round(Convert.ToDecimal(roomtype.TotalPrice), 2) < Math.Round(Convert.ToDecimal(amountPerc.Amount), 2))
+                                            if (Math.Round(roomtype.TotalPrice, 2) < Math.Round(amountPerc.Amount, 2))
                                             {
-                                                amountPerc.Amount = Math.Round(Convert.ToDecimal(roomtype.TotalPrice), 2);
+                                                amountPerc.Amount = Math.Round(roomtype.TotalPrice, 2);
                                             }
                                             amountPerc.BasisType = HotelBookingEngine.AmountPercentTypeBasisType.FullStay;
                                             penaltyType3.AmountPercent = amountPerc;
-                                            penaltyType3.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                                            penaltyType3.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                                            penaltyType3.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                                            penaltyType3.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                                             PenaltyType.Add(penaltyType3);
                                         }
 
@@ -1020,7 +1004,6 @@ namespace HotelSources
                                             {
                                                 if (PenaltyType[r].AmountPercent.Amount != PenaltyType[r - 1].AmountPercent.Amount)
                                                 {
-                                                    PenaltyType[r].End = PenaltyType[r].End;
                                                     penaltyUniqueList.Add(PenaltyType[r]);
                                                 }
                                                 else
@@ -1039,7 +1022,7 @@ namespace HotelSources
                                         }
                                         PenaltyType.Where(x => x.AmountPercent != null).ToList().ForEach(x =>
                                         {
-                                            x.AmountPercent.Amount = Convert.ToDecimal(roomtype.TotalPrice);
+                                            x.AmountPercent.Amount = roomtype.TotalPrice;
                                             x.Start = x.Start.AddDays(-1).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                         });
                                         roomtype.CancelPolicies = penaltiesType;
@@ -1057,7 +1040,7 @@ namespace HotelSources
                                             deadlineDate = deadlineDate.AddDays(-1);
                                             deadlineDate = deadlineDate.AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                             deadlineDate = deadlineDate.Date;
-                                            roomtype.CnxPolicy = "Free CXL until " + deadlineDate.ToString("dd/MM/yyyy"); ;
+                                            roomtype.CnxPolicy = "Free CXL until " + deadlineDate.ToString("dd/MM/yyyy");
                                         }
                                     }
                            
@@ -1100,7 +1083,7 @@ namespace HotelSources
                 {
                     Audit.HotelBookingLog(traceid,EventType.Book.ToString(), "error while generating book request: Exception - " + ex.Message, ex.ToString(), "RateHawk", false);
                 }
-                if (BookURL != string.Empty && Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"]) == "1")
+                if (BookURL != string.Empty && ConfigurationManager.AppSettings["IsBookingLive"] == "1")
                 {
                     if (GetSupplierRS(BookURL, "order/reserve", ref bookingResponse))
                     {
@@ -1126,7 +1109,7 @@ namespace HotelSources
                 }
 
                 Audit.SaveXml("RateHawk/Booking/RS_" + traceid, bookingResponse, "json");
-                if (Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
+                if (ConfigurationManager.AppSettings["IsSaveBookingLogs"] == "1")
                     Audit.CopyLogsByTraceId(traceid, BookRequest.FileBookingId, "RateHawk");
             }
             else
@@ -1206,7 +1189,7 @@ namespace HotelSources
         private string GetBookingRQ(HotelBookRQ BookRequest)
         {
             string Partnerorderid = "RHK" + DateTime.Now.ToString("ddMMyyyyHHmmss");
-            System.Text.StringBuilder bookRQ = new StringBuilder();
+            StringBuilder bookRQ = new StringBuilder();
             bookRQ.Append("{");
             bookRQ.Append("\"partner_order_id\":\"" + Partnerorderid + "\",");
             bookRQ.Append("\"user_comment\":" + JsonString(BookRequest.Remarks) + ",");
@@ -1271,7 +1254,7 @@ namespace HotelSources
                         try
                         {
                             Audit.SaveXml("RateHawk/Cancel/RS_" + traceid, responseFromSupplier, "json");
-                            if (Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
+                            if (ConfigurationManager.AppSettings["IsSaveBookingLogs"] == "1")
                                 Audit.CopyLogsByTraceId(traceid, CancelRequest.FileBookingId, "RateHawk");
                             HotelCancelRQRS CancelRS = new HotelCancelRQRS();
                             dynamic data = (JsonConvert.DeserializeObject(responseFromSupplier));
@@ -1477,8 +1460,7 @@ namespace HotelSources
 
         private string GetInfo(string total, string currency, string supplierdeadline)
         {
-            string id = string.Empty;
-            id = total + "|" + currency + "|" + (supplierdeadline != string.Empty ? supplierdeadline : DateTime.Now.ToString("yyyy-MM-dd"));
+            string id = total + "|" + currency + "|" + (supplierdeadline != string.Empty ? supplierdeadline : DateTime.Now.ToString("yyyy-MM-dd"));
             return EncryptDecryptData.Encode(id);
         }
         #endregion
